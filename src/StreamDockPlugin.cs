@@ -22,7 +22,7 @@ internal sealed class StreamDockPlugin
         {
             ["willAppear"] = ApplySettings,
             ["didReceiveSettings"] = ApplySettings,
-            ["willDisappear"] = e => Task.FromResult(_knobs.Remove(Context(e))),
+            ["willDisappear"] = ForgetKnob,
             ["dialRotate"] = e => UseKnob(e, action => action.Turn(e.GetProperty("payload").GetProperty("ticks").GetInt32())),
             ["dialDown"] = e => UseKnob(e, action => action.Press(true)),
             ["dialUp"] = e => UseKnob(e, action => action.Press(false)),
@@ -75,6 +75,12 @@ internal sealed class StreamDockPlugin
         var action = _knobs.TryGetValue(context, out var knob) ? knob.Action : new Ma3EncoderAction();
         action.ApplySettings(e.GetProperty("payload").GetProperty("settings").Deserialize<Ma3EncoderSettings>(SettingsOptions)!);
         _knobs[context] = (action, e.GetProperty("device").GetString());
+        return Task.CompletedTask;
+    }
+
+    private Task ForgetKnob(JsonElement e)
+    {
+        _knobs.Remove(Context(e));
         return Task.CompletedTask;
     }
 

@@ -1,7 +1,7 @@
 // Stand-in for the StreamDock application and the grandMA3 console, which are not on the machines where
 // this plugin is built and tried. It is neither of them: it plays only the part the plugin needs.
 //   dotnet run --project stubs/StreamDockHost -- <path of the built VelbeLia.dll>
-// - starts the plugin as StreamDock does and prints each message that reaches it;
+// - starts the plugin as StreamDock does and prints each message that reaches it (<-) or that it sends (->);
 // - sends each line of its standard input to the plugin as one event; the end of the input closes the socket;
 // - serves the property inspector at http://127.0.0.1:<port>/propertyinspector.html?context=<context>
 //   and relays between that page and the plugin;
@@ -31,7 +31,7 @@ Console.WriteLine($"StreamDock stand-in on port {port}");
 var sendLock = new SemaphoreSlim(1, 1);
 var actionInfo = new ConcurrentDictionary<string, JsonObject>(); // context -> last willAppear / didReceiveSettings
 var pages = new ConcurrentDictionary<string, WebSocket>();        // context -> its property inspector
-var pluginSocket = new TaskCompletionSource<WebSocket>();
+var pluginSocket = new TaskCompletionSource<WebSocket>(TaskCreationOptions.RunContinuationsAsynchronously);
 
 _ = Task.Run(PrintOscAsync);
 _ = Task.Run(AcceptAsync);
@@ -134,6 +134,7 @@ async Task<string?> ReceiveAsync(WebSocket socket)
 
 async Task SendAsync(WebSocket socket, string text)
 {
+    Console.WriteLine("-> " + text);
     await sendLock.WaitAsync();
     try
     {
