@@ -94,6 +94,8 @@ async Task ConnectionAsync(HttpListenerContext request)
 
         var context = e["context"]?.ToString() ?? e["uuid"]?.ToString() ?? "";
         var info = actionInfo.GetValueOrDefault(context);
+        JsonObject KnobEvent(string name) => new() { ["event"] = name, ["action"] = info?["action"]?.DeepClone(), ["context"] = context, ["device"] = info?["device"]?.DeepClone() };
+
         switch (e["event"]?.ToString())
         {
             case "registerPlugin":
@@ -101,15 +103,16 @@ async Task ConnectionAsync(HttpListenerContext request)
                 break;
             case "registerPropertyInspector":
                 pages[context] = socket;
-                await SendAsync(await pluginSocket.Task, new JsonObject { ["event"] = "propertyInspectorDidAppear", ["action"] = info?["action"]?.DeepClone(), ["context"] = context, ["device"] = info?["device"]?.DeepClone() }.ToJsonString());
+                await SendAsync(await pluginSocket.Task, KnobEvent("propertyInspectorDidAppear").ToJsonString());
                 break;
             case "sendToPlugin":
                 await SendAsync(await pluginSocket.Task, text);
                 break;
             case "setSettings":
-                info = new JsonObject { ["event"] = "didReceiveSettings", ["action"] = info?["action"]?.DeepClone(), ["context"] = context, ["device"] = info?["device"]?.DeepClone(), ["payload"] = new JsonObject { ["settings"] = e["payload"]?.DeepClone() } };
-                actionInfo[context] = info;
-                await SendAsync(await pluginSocket.Task, info.ToJsonString());
+                var settings = KnobEvent("didReceiveSettings");
+                settings["payload"] = new JsonObject { ["settings"] = e["payload"]?.DeepClone() };
+                actionInfo[context] = settings;
+                await SendAsync(await pluginSocket.Task, settings.ToJsonString());
                 break;
             case "sendToPropertyInspector":
                 if (pages.TryGetValue(context, out var page))
