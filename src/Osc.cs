@@ -127,8 +127,7 @@ namespace VelbeLia {
             List<byte> buffer,
             string value) {
 
-            var bytes = Encoding.ASCII.GetBytes(value);
-            buffer.AddRange(bytes);
+            buffer.AddRange(Encoding.ASCII.GetBytes(value));
             buffer.Add(0);
 
             while (buffer.Count % 4 != 0)
